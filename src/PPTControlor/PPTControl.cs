@@ -77,6 +77,35 @@ namespace PPTControlor
             return false;
         }
 
+        private bool GetApp()
+        {
+            try
+            {
+                if (app == null)
+                {
+                    app = new Microsoft.Office.Interop.PowerPoint.Application();
+                    attach = false;
+                }
+                if (!attach)
+                {
+                    app.SlideShowNextSlide += OnNext;
+                    app.SlideShowBegin += OnBeginShow;
+                    app.SlideShowEnd += OnEndShow;
+                    app.SlideShowNextClick += OnSlideShowNextClick;
+                    app.PresentationClose += OnQuit;
+                    attach = true;
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Get PowerPoint Failed:");
+                Console.WriteLine(e);
+                app = null;
+                return false;
+            }
+        }
+
         private void OnSlideShowNextClick(SlideShowWindow Wn, Effect nEffect)
         {
             // workaround: make cusor to (0,0) after click to prevent hover red bullet
@@ -193,7 +222,7 @@ namespace PPTControlor
                 {
                     pres.Close();
                 }
-                app.Quit();
+                app?.Quit();
                 app = null;
             }
         }

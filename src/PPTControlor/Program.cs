@@ -53,6 +53,10 @@ namespace PPTControlor
                         int index = jo["slide"].ToObject<int>() + 1;
                         ppt.GotoPage(index);
                     }
+                    else if (cmd == "set-pen")
+                    {
+                        ppt.SetPen(jo["pen"].ToObject<bool>());
+                    }
                     else if (cmd == "open")
                     {
                         string file = jo["file"].ToObject<string>();
