@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.PowerPoint;
 using Newtonsoft.Json.Linq;
@@ -244,7 +245,7 @@ namespace PPTControlor
                     for (int i = 1; i <= cnt; i++)
                     {
                         Slide slide = pres.Slides[i];
-                        string img = fileDir + string.Format("\\{0}_{1:D3}.png", md5, i - 1);
+                        string img = Path.Combine(fileDir, string.Format("{0}_{1:D3}.png", Path.GetFileName(md5), i - 1));
                         try
                         {
                             slide.Export(img, "png");

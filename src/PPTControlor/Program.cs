@@ -28,7 +28,7 @@ namespace PPTControlor
             }
 
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.Bind(new IPEndPoint(IPAddress.Any, 16161));
+            socket.Bind(new IPEndPoint(IPAddress.Loopback, 16161));
 
             EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 

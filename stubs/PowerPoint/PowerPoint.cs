@@ -152,7 +152,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public void Export(string FileName, string FilterName)
         {
-            File.WriteAllBytes(FileName.Replace('\\', Path.DirectorySeparatorChar), Convert.FromBase64String(BlankPng));
+            File.WriteAllBytes(FileName, Convert.FromBase64String(BlankPng));
         }
     }
 

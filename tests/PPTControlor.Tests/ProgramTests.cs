@@ -126,6 +126,7 @@ namespace PPTControlor.Tests
         [Fact]
         public void OpenRepliesSlideCountAndStartsShow()
         {
+            Assert.All(IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Where(e => e.Port == 16161), e => Assert.True(IPAddress.IsLoopback(e.Address)));
             AssertSlide(Open(3), 0, 3);
 
             Assert.Equal(0, (int)Ask(new JObject { ["cmd"] = "open", ["file"] = Path.Combine(dir, "missing.pptx") }.ToString())["ret"]);
@@ -166,6 +167,9 @@ namespace PPTControlor.Tests
             Assert.Equal(3, (int)rep["ret"]);
             Assert.Equal(3, (int)rep["pages"]);
             Assert.Equal("abc", (string)rep["md5"]);
+            string sub = Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName;
+            Assert.Equal(3, (int)Ask(new JObject { ["cmd"] = "get-image", ["dir"] = sub, ["md5"] = "../up" }.ToString())["ret"]);
+            Assert.Equal(3, Directory.GetFiles(sub, "up_*.png").Length);
             Assert.Equal(new[] { "abc_000.png", "abc_001.png", "abc_002.png" }, Directory.GetFiles(dir, "*.png").Select(Path.GetFileName).OrderBy(f => f));
         }
 
