@@ -39,7 +39,7 @@ namespace PPTControlor
             {
                 try
                 {
-                    int len = socket.ReceiveFrom(buffer, 4096, SocketFlags.None, ref ep);
+                    int len = socket.ReceiveFrom(buffer, buffer.Length, SocketFlags.None, ref ep);
                     string s = Encoding.UTF8.GetString(buffer, 0, len);
                     
                     JObject jo = JObject.Parse(s);
